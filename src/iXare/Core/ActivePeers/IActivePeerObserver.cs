@@ -1,0 +1,8 @@
+using Dalrarel.Tools;
+using Dalrarel.Tools.MagicUDP;
+
+namespace Dalrarel.iXare.Core.ActivePeers {
+	interface IActivePeerObserver {
+		void OnActivePeerChanged();
+	}
+}

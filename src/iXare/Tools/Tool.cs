@@ -1,0 +1,9 @@
+namespace Dalrarel.iXare.Tools
+{
+    /// <summary>
+    /// Declares no members.
+    /// </summary>
+    class Tool
+    {
+    }
+}
