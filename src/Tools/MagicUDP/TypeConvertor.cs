@@ -36,6 +36,7 @@ namespace Dalrarel.Tools.MagicUDP {
 	/// Delivery modes stored in the one-byte ChunkHead.MessageType field.
 	/// </summary>
 	enum MessageType : byte {
+		UserData = 0x00,
 		ReliableInOrder = 0x0A,
 		ReliableAnyOrder = 0x14,
 		Unreliable = 0x5A

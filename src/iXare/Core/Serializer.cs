@@ -3,7 +3,6 @@ namespace Dalrarel.iXare.Core
     using System.IO;
     using System.Net.Sockets;
     using System.Runtime.Serialization.Formatters.Binary;
-    using Dalrarel.iXare.Core.Cryptography;
     using Dalrarel.iXare.Core.Messages;
     using Dalrarel.iXare.Core.SystemMessages;
     using Dalrarel.Tools;

@@ -173,7 +173,7 @@ namespace Dalrarel.iXare.Core.SharePublish
                     {
                         {
                             if (s.EntityInfo.LastWriteTimeUtc > gpm.PublishTime)
-                                publishs.Add(CreatePublishMessage(PublishType.Share, s));
+                                publishs.Add(CreatePublishMessage(PublishType.LatestPublished, s));
                         }
                     }
                 }
@@ -186,7 +186,7 @@ namespace Dalrarel.iXare.Core.SharePublish
                     List<Task> tasks = TransferService.TheTransferService.CopyTasks();
                     foreach (Task task in tasks)
                     {
-                        publishs.Add(CreatePublishMessage(PublishType.Startup, task));
+                        publishs.Add(CreatePublishMessage(PublishType.HotShared, task));
                     }
                 }
 
@@ -207,11 +207,11 @@ namespace Dalrarel.iXare.Core.SharePublish
             {
                 foreach (ShareEntity f in myShared)
                 {
-                    if (((short)sMsg.Point & (short)SearchPoint.InName) == (short)SearchPoint.InName && searchFor.IsMatch(f.EntityInfo.Name))
+                    if (((short)sMsg.Point & (short)SearchPoint.Name) == (short)SearchPoint.Name && searchFor.IsMatch(f.EntityInfo.Name))
                         founds.Add(f);
-                    else if (((short)sMsg.Point & (short)SearchPoint.InKeyword) == (short)SearchPoint.InKeyword && searchFor.IsMatch(f.Keywords))
+                    else if (((short)sMsg.Point & (short)SearchPoint.Description) == (short)SearchPoint.Description && searchFor.IsMatch(f.Keywords))
                         founds.Add(f);
-                    else if (((short)sMsg.Point & (short)SearchPoint.InComment) == (short)SearchPoint.InComment && searchFor.IsMatch(f.Comments))
+                    else if (((short)sMsg.Point & (short)SearchPoint.Comments) == (short)SearchPoint.Comments && searchFor.IsMatch(f.Comments))
                         founds.Add(f);
                 }
             }
@@ -219,7 +219,7 @@ namespace Dalrarel.iXare.Core.SharePublish
             foreach (ShareEntity se in founds)
             {
                 if (se.PiecesHash != null && se.PiecesHash.Length > 0)
-                    this.sharePublisher.SendMessageOut(sMsg.Connection, CreatePublishMessage(PublishType.Search, se));
+                    this.sharePublisher.SendMessageOut(sMsg.Connection, CreatePublishMessage(PublishType.SearchResult, se));
             }
         }
 

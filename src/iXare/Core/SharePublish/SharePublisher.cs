@@ -80,9 +80,9 @@ namespace Dalrarel.iXare.Core.SharePublish
         {
             // Name, keywords and description are each audited; the first one that is not a plain
             // Pass rejects the whole publication.
-            if (epolice.Audit(publish.Name, true).Action != EvidenceAction.Pass) return false;
-            if (epolice.Audit(publish.Keywords, true).Action != EvidenceAction.Pass) return false;
-            if (epolice.Audit(publish.Description, true).Action != EvidenceAction.Pass) return false;
+            if (epolice.Audit(publish.Name, true).Action != AuditAction.Pass) return false;
+            if (epolice.Audit(publish.Keywords, true).Action != AuditAction.Pass) return false;
+            if (epolice.Audit(publish.Description, true).Action != AuditAction.Pass) return false;
             return true;
         }
 

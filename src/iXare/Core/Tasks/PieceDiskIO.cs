@@ -1,9 +1,7 @@
 using System.Text;
 using System.IO;
-using Dalrarel.Tools.SharpZipLib.GZip;
 using Dalrarel.iXare.Tools;
 using Dalrarel.iXare.Core.Messages;
-using Dalrarel.iXare.Core.Configurations;
 
 namespace Dalrarel.iXare.Core.Tasks
 {

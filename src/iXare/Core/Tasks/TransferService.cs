@@ -38,6 +38,7 @@ namespace Dalrarel.iXare.Core.Tasks
             this.ReceiveBufferMB = recvBufferMBytes;
 
             taskFileFolder = GT.SpecialFolderFile(Environment.SpecialFolder.ApplicationData, "DralarenShare");
+            Directory.CreateDirectory(taskFileFolder);
             uploader = new Uploader(this, sendBufferMBytes);
 
             LoadTasks();
