@@ -223,11 +223,11 @@ namespace Dalrarel.iXare.Tests
             Assert.True(Shares.StartDownload(publishID));
             Task task = TransferService.TheTransferService.FindTask(beta.FileHash);
             TaskRow row = new TaskRow(1, task);
-            Assert.True(EngineFixture.WaitFor(() => task.Status == TaskStatus.Completed, 90), row.Progress);
+            string moved = Path.Combine(fx.ShareFolder, "beta-clip.bin");
+            Assert.True(EngineFixture.WaitFor(() => task.Status == TaskStatus.Completed && File.Exists(moved), 90), row.Progress);
 
             Assert.Equal("已完成", row.Status);
             Assert.Equal("100.00%", row.Progress);
-            string moved = Path.Combine(fx.ShareFolder, "beta-clip.bin");
             Assert.Equal(File.ReadAllBytes(beta.EntityInfo.FullName), File.ReadAllBytes(moved));
             Assert.False(File.Exists(task.TempDownloadFile));
         }

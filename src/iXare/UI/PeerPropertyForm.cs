@@ -1,4 +1,3 @@
-using System;
 using System.Windows.Forms;
 
 using Dalrarel.iXare.Core;
@@ -13,7 +12,6 @@ namespace Dalrarel.iXare.UI
         private System.ComponentModel.IContainer components;
 
         private GroupBox groupBox1;
-        private Label lblProperties;
         private Label lblValues;
         private Button btnClose;
 
@@ -23,11 +21,10 @@ namespace Dalrarel.iXare.UI
             InitializeComponent();
 
             PeerInfo peerInfo = peer.GetPeerInfo();
-            lblProperties.Text = string.Join(Environment.NewLine, new string[] {
-                "节点ID:", "节点名称:", "自定义名称:", "IP地址:", "UDP端口:", "TCP端口:", "最后活动时间:" });
-            lblValues.Text = string.Join(Environment.NewLine, new string[] {
+            lblValues.Text = string.Format(
+                "节点ID:  {0}\n节点名称:  {1}\n自定义名称:  {2}\nIP地址:  {3}\nUDP端口:  {4}\nTCP端口:  {5}\n最后活动时间:  {6}",
                 peer.PeerID, peer.PeerName, peer.CustomName, peer.IPAddress,
-                peerInfo.UDPPort.ToString(), peerInfo.TCPPort.ToString(), peer.LastActiveTime });
+                peerInfo.UDPPort, peerInfo.TCPPort, peer.LastActiveTime);
         }
         #endregion
 
@@ -44,7 +41,6 @@ namespace Dalrarel.iXare.UI
         private void InitializeComponent()
         {
             this.groupBox1 = new System.Windows.Forms.GroupBox();
-            this.lblProperties = new System.Windows.Forms.Label();
             this.lblValues = new System.Windows.Forms.Label();
             this.btnClose = new System.Windows.Forms.Button();
             this.groupBox1.SuspendLayout();
@@ -52,7 +48,6 @@ namespace Dalrarel.iXare.UI
             // 
             // groupBox1
             // 
-            this.groupBox1.Controls.Add(this.lblProperties);
             this.groupBox1.Controls.Add(this.lblValues);
             this.groupBox1.Location = new System.Drawing.Point(12, 12);
             this.groupBox1.Name = "groupBox1";
@@ -61,17 +56,11 @@ namespace Dalrarel.iXare.UI
             this.groupBox1.TabStop = false;
             this.groupBox1.Text = "在线用户属性";
             // 
-            // lblProperties
-            // 
-            this.lblProperties.Location = new System.Drawing.Point(12, 22);
-            this.lblProperties.Name = "lblProperties";
-            this.lblProperties.Size = new System.Drawing.Size(90, 118);
-            // 
             // lblValues
             // 
-            this.lblValues.Location = new System.Drawing.Point(104, 22);
+            this.lblValues.Location = new System.Drawing.Point(12, 22);
             this.lblValues.Name = "lblValues";
-            this.lblValues.Size = new System.Drawing.Size(306, 118);
+            this.lblValues.Size = new System.Drawing.Size(398, 118);
             // 
             // btnClose
             // 
