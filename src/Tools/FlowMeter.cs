@@ -68,7 +68,7 @@ namespace Dalrarel.Tools
                 lock (slots)
                 {
                     int now = Advance();
-                    return slots.Length > 1 ? slots[(now + slots.Length - 1) % slots.Length] : slots[0];
+                    return slots[(now + slots.Length - 1) % slots.Length];
                 }
             }
         }

@@ -46,10 +46,10 @@ namespace Dalrarel.iXare.UI
             InitializeComponent();
 
             this.Text = string.Format("iXare - 局域网文件共享 (UDP {0})", engine.UDPPort);
-            AddColumns(dgvMyShares, "FileName", "文件名", "Extension", "类型", "SizeText", "大小",
-                "CreateTime", "创建时间", "LastWriteTime", "修改时间");
-            AddColumns(dgvFound, "FileName", "文件名", "Extension", "类型", "SizeText", "大小",
-                "CreateTime", "创建时间", "LastWriteTime", "修改时间");
+            string[] fileColumns = { "FileName", "文件名", "Extension", "类型", "SizeText", "大小",
+                "CreateTime", "创建时间", "LastWriteTime", "修改时间" };
+            AddColumns(dgvMyShares, fileColumns);
+            AddColumns(dgvFound, fileColumns);
             AddColumns(dgvTasks, "Sequence", "序号", "FileName", "文件名", "Status", "状态",
                 "Priviledge", "优先级", "Size", "大小", "Finished", "已完成", "Progress", "进度",
                 "Speed", "速度", "LeftTime", "剩余时间", "CreateTime", "开始时间");
