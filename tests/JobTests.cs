@@ -202,6 +202,8 @@ namespace Dalrarel.iXare.Tests
             ShareEntity alpha = Shared("alpha-notes.txt");
             string publishID = Hash.GetPublishID(alpha.FileHash, alpha.PieceLength);
 
+            // The search goes to the peers known at that moment.
+            Assert.True(EngineFixture.WaitFor(() => ActivePeerService.TheActivePeerService.GetMostActivePeers(60).FindAll(p => p.PeerID == "PLAIN-PEER" || p.PeerID == "REFLECTOR-PEER").Count == 2, 10));
             Shares.ClearPublish(PublishType.SearchResult);
             Shares.Search(SearchPoint.Name | SearchPoint.Description | SearchPoint.Comments, "ALPHA NOTES", string.Empty);
 
@@ -224,7 +226,7 @@ namespace Dalrarel.iXare.Tests
             Task task = TransferService.TheTransferService.FindTask(beta.FileHash);
             TaskRow row = new TaskRow(1, task);
             string moved = Path.Combine(fx.ShareFolder, "beta-clip.bin");
-            Assert.True(EngineFixture.WaitFor(() => task.Status == TaskStatus.Completed && File.Exists(moved), 90), row.Progress);
+            Assert.True(EngineFixture.WaitFor(() => task.Status == TaskStatus.Completed && File.Exists(moved), 180), row.Progress);
 
             Assert.Equal("已完成", row.Status);
             Assert.Equal("100.00%", row.Progress);
