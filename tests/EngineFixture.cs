@@ -36,6 +36,18 @@ namespace Dalrarel.iXare.Tests
             Directory.CreateDirectory(DownloadFolder);
             File.WriteAllText(Path.Combine(ShareFolder, "alpha-notes.txt"), "alpha notes of the test");
             File.WriteAllBytes(Path.Combine(DownloadFolder, "beta-clip.bin"), TestPeer.RandomBytes(300 * 1024));
+            WriteConfig();
+
+            Engine = new Xare();
+            Peer = new TestPeer(this, "PLAIN-PEER", false);
+            Reflector = new TestPeer(this, "REFLECTOR-PEER", true);
+        }
+
+        /// <summary>
+        /// The engine's settings: peer name, the two folders and the free port, UPnP off.
+        /// </summary>
+        internal void WriteConfig()
+        {
             using (iXareConfig config = new iXareConfig())
             {
                 config.PeerName = "tester";
@@ -43,11 +55,8 @@ namespace Dalrarel.iXare.Tests
                 config.DownloadFolder = DownloadFolder;
                 config.UDPPort = Port;
                 config.TCPPort = Port;
+                config.EnableUPNP = false;
             }
-
-            Engine = new Xare();
-            Peer = new TestPeer(this, "PLAIN-PEER", false);
-            Reflector = new TestPeer(this, "REFLECTOR-PEER", true);
         }
 
         /// <summary>

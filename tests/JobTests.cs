@@ -102,14 +102,7 @@ namespace Dalrarel.iXare.Tests
             }
             finally
             {
-                using (iXareConfig config = new iXareConfig())
-                {
-                    config.PeerName = "tester";
-                    config.ShareFolder = fx.ShareFolder;
-                    config.DownloadFolder = fx.DownloadFolder;
-                    config.UDPPort = fx.Port;
-                    config.EnableUPNP = false;
-                }
+                fx.WriteConfig();
             }
         }
 
