@@ -1,14 +1,20 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
 using Dalrarel.iXare.Core;
 using Dalrarel.iXare.Core.ActivePeers;
 using Dalrarel.iXare.Core.SharePublish;
+using Dalrarel.iXare.UI;
+using Dalrarel.Tools;
 using Xunit;
 
 namespace Dalrarel.iXare.Tests
 {
     /// <summary>
-    /// Rules that need the engine's services: what may be shared, and the peer list in a swap.
+    /// Rules that need the engine's services: what may be shared, the peer list in a swap, and
+    /// whom a swap marks active.
     /// </summary>
     [Collection("Engine")]
     public class EngineRulesTests
@@ -57,6 +63,50 @@ namespace Dalrarel.iXare.Tests
             Assert.Equal("张三&?0", decoded[0].PeerName);
             Assert.Equal("c d", decoded[0].CustomName);
             Assert.Equal(6201, decoded[1].UDPPort);
+        }
+
+        [Fact]
+        public void OwnSwapMarksTheSenderActiveButNotThePeersItLists()
+        {
+            ActivePeerService service = ActivePeerService.TheActivePeerService;
+            Dictionary<string, PeerInfo> peers = (Dictionary<string, PeerInfo>)typeof(ActivePeerService)
+                .GetField("activePeers", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service);
+            Assert.True(EngineFixture.WaitFor(() => { lock (peers) return peers.ContainsKey("PLAIN-PEER"); }, 10));
+            int old = GT.TickCountInSecond - 400;
+            lock (peers)
+            {
+                peers["PLAIN-PEER"].ActiveTime = old;
+                peers["LISTED-PEER"] = new PeerInfo("LISTED-PEER") { IP = "127.0.0.1", UDPPort = fx.Peer.Port, TCPPort = fx.Peer.Port, ActiveTime = old };
+            }
+            try
+            {
+                Assert.DoesNotContain(service.GetMostActivePeers(300), p => p.PeerID == "PLAIN-PEER");
+                Func<int> answers = () => { lock (fx.Peer.Received) return fx.Peer.Received.FindAll(m => m is MSwap && ((MSwap)m).Hops == 0).Count; };
+                int before = answers();
+                string listed = string.Format("V1?LISTED-PEER&listed&&127.0.0.1&{0}&{0}", fx.Peer.Port);
+                UI.Run(() =>
+                {
+                    DataGridView grid = new DataGridView();
+                    ActivePeerHelper helper = new ActivePeerHelper(grid);
+                    fx.Peer.Send(new MSwap { Hops = 5, PeerID = "PLAIN-PEER", PeerName = "PLAIN-PEER", UDPPort = fx.Peer.Port, TCPPort = fx.Peer.Port, PeersInformation = listed });
+
+                    // The engine answers after it has handled the whole swap.
+                    Assert.True(EngineFixture.WaitFor(() => answers() > before, 10));
+                    List<PeerInfo> active = service.GetMostActivePeers(300);
+                    Assert.Contains(active, p => p.PeerID == "PLAIN-PEER");
+                    Assert.DoesNotContain(active, p => p.PeerID == "LISTED-PEER");
+                    lock (peers) Assert.Equal(old, peers["LISTED-PEER"].ActiveTime);
+
+                    // The online-peers grid is rebuilt, and its 最后活动时间 moves.
+                    helper.ShowActivePeers(0);
+                    ActivePeerRow row = ((List<ActivePeerRow>)grid.DataSource).Find(r => r.PeerID == "PLAIN-PEER");
+                    Assert.InRange(DateTime.Parse(row.LastActiveTime), DateTime.Now.AddMinutes(-1), DateTime.Now);
+                });
+            }
+            finally
+            {
+                lock (peers) peers.Remove("LISTED-PEER");
+            }
         }
     }
 }

@@ -122,7 +122,7 @@ namespace Dalrarel.iXare.Core.ActivePeers
                         swapMessage.Connection.RemoteIP,
                         ip,
                         udp,
-                        swapMessage.TCPPort);
+                        swapMessage.TCPPort, true);
 
                     List<PeerInfo> PIs = PeersHelper.DecodePeerInfo(swapMessage.PeersInformation);
                     foreach (PeerInfo PI in PIs)
@@ -141,7 +141,7 @@ namespace Dalrarel.iXare.Core.ActivePeers
         }
 
         private bool AddPeerInfo(string peerID, string peerName, string customName,
-            string ip, string localIP, int udp, int tcp)
+            string ip, string localIP, int udp, int tcp, bool seenNow = false)
         {
             return AddPeerInfo(new PeerInfo(peerID)
             {
@@ -151,10 +151,10 @@ namespace Dalrarel.iXare.Core.ActivePeers
                 LocalIP = localIP,
                 UDPPort = udp,
                 TCPPort = tcp
-            });
+            }, seenNow);
         }
 
-        private bool AddPeerInfo(PeerInfo pi)
+        private bool AddPeerInfo(PeerInfo pi, bool seenNow = false)
         {
             if (string.IsNullOrEmpty(pi.PeerID) || pi.PeerID == myPeerInfo.InstanceID ||
                       string.IsNullOrEmpty(pi.IP) ||
@@ -169,7 +169,7 @@ namespace Dalrarel.iXare.Core.ActivePeers
             {
                 if (activePeers.ContainsKey(pi.PeerID))
                 {
-                    pi.ActiveTime = activePeers[pi.PeerID].ActiveTime;
+                    pi.ActiveTime = seenNow ? GT.TickCountInSecond : activePeers[pi.PeerID].ActiveTime;
                     activePeers.Remove(pi.PeerID);
                 }
                 else
@@ -183,7 +183,7 @@ namespace Dalrarel.iXare.Core.ActivePeers
                 activePeers.Add(pi.PeerID, pi);
             }
 
-            if (isNewPeer)
+            if (isNewPeer || seenNow)
             {
                 ActivePeersChanged();
             }
