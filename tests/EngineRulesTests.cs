@@ -71,7 +71,10 @@ namespace Dalrarel.iXare.Tests
             ActivePeerService service = ActivePeerService.TheActivePeerService;
             Dictionary<string, PeerInfo> peers = (Dictionary<string, PeerInfo>)typeof(ActivePeerService)
                 .GetField("activePeers", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service);
-            Assert.True(EngineFixture.WaitFor(() => { lock (peers) return peers.ContainsKey("PLAIN-PEER"); }, 10));
+            Func<int> answers = () => { lock (fx.Peer.Received) return fx.Peer.Received.FindAll(m => m is MSwap && ((MSwap)m).Hops == 0).Count; };
+            // The engine answers the fixture's first swap once PLAIN-PEER is known; that answer must be
+            // in before the answers are counted.
+            Assert.True(EngineFixture.WaitFor(() => answers() > 0, 10));
             int old = GT.TickCountInSecond - 400;
             lock (peers)
             {
@@ -81,7 +84,6 @@ namespace Dalrarel.iXare.Tests
             try
             {
                 Assert.DoesNotContain(service.GetMostActivePeers(300), p => p.PeerID == "PLAIN-PEER");
-                Func<int> answers = () => { lock (fx.Peer.Received) return fx.Peer.Received.FindAll(m => m is MSwap && ((MSwap)m).Hops == 0).Count; };
                 int before = answers();
                 string listed = string.Format("V1?LISTED-PEER&listed&&127.0.0.1&{0}&{0}", fx.Peer.Port);
                 UI.Run(() =>

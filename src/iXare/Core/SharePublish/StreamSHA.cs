@@ -23,17 +23,17 @@ namespace Dalrarel.iXare.Core.SharePublish
         static Mutex processMutex = new Mutex();
 
         internal StreamSHA(ShareEntity shareEntity, bool sequenceProcess)
-            : base(false)
+            : this(shareEntity, sequenceProcess, null)
         {
-            this.shareEntity = shareEntity;
-            this.sequenceProcess = sequenceProcess;
-            StartThread();
         }
 
         internal StreamSHA(ShareEntity se, bool sp, IHashCompleteNotify hcn)
-            : this(se, sp)
+            : base(false)
         {
+            this.shareEntity = se;
+            this.sequenceProcess = sp;
             this.hashCompleted = hcn;
+            StartThread();
         }
 
         protected override void OnBeforeThreadStart(ref bool runAsBackgroundThread)
