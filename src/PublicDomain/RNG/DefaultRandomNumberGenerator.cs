@@ -25,7 +25,7 @@ namespace PublicDomain.RNG
             // fill R(250,521) buffer
             int n = 521;
             int b, m;
-            b = 1;
+            b = 0x40000000;
             m = -1;
 
             // Fills 521..250 of the 521 buffer, then both buffers down to 32, then the lowest 31
@@ -43,8 +43,7 @@ namespace PublicDomain.RNG
             {
                 r250_buffer[n] = (rnd.Next() | b) & m;
                 r521_buffer[n] = (rnd.Next() | b) & m;
-                // After 31 steps b has shifted down to 0, so slot 0 of the 250 buffer is set to 0
-                // below.
+                // b walks down the diagonal from bit 30, one bit a word; m clears the bits above it.
                 m ^= b;
                 b >>= 1;
             }
@@ -105,7 +104,8 @@ namespace PublicDomain.RNG
             {
                 mt_buffer[i] = rand.Next();
             }
-            mt_index = 0;
+            // The first call twists the seeded words.
+            mt_index = 624;
         }
 
         public int Random()
@@ -121,17 +121,17 @@ namespace PublicDomain.RNG
                 for (k = 0; k < 227; k++)
                 {
                     y = (mt_buffer[k] & unchecked((int)UPPER_MASK)) | (mt_buffer[k + 1] & Int32.MaxValue);
-                    mt_buffer[k] = mt_buffer[k + 397] ^ (y >> 1) ^ ((y & 1) == 0 ? 0 : MATRIX_A);
+                    mt_buffer[k] = mt_buffer[k + 397] ^ (int)((uint)y >> 1) ^ ((y & 1) == 0 ? 0 : MATRIX_A);
                 }
 
                 for (; k < 623; k++)
                 {
                     y = (mt_buffer[k] & unchecked((int)UPPER_MASK)) | (mt_buffer[k + 1] & Int32.MaxValue);
-                    mt_buffer[k] = mt_buffer[k - 227] ^ (y >> 1) ^ ((y & 1) == 0 ? 0 : MATRIX_A);
+                    mt_buffer[k] = mt_buffer[k - 227] ^ (int)((uint)y >> 1) ^ ((y & 1) == 0 ? 0 : MATRIX_A);
                 }
 
                 y = (mt_buffer[623] & unchecked((int)UPPER_MASK)) | (mt_buffer[0] & Int32.MaxValue);
-                mt_buffer[623] = mt_buffer[396] ^ (y >> 1) ^ ((y & 1) == 0 ? 0 : MATRIX_A);
+                mt_buffer[623] = mt_buffer[396] ^ (int)((uint)y >> 1) ^ ((y & 1) == 0 ? 0 : MATRIX_A);
             }
 
             return mt_buffer[mt_index++];
