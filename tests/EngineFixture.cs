@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -35,7 +36,9 @@ namespace Dalrarel.iXare.Tests
             Directory.CreateDirectory(ShareFolder);
             Directory.CreateDirectory(DownloadFolder);
             File.WriteAllText(Path.Combine(ShareFolder, "alpha-notes.txt"), "alpha notes of the test");
-            File.WriteAllBytes(Path.Combine(DownloadFolder, "beta-clip.bin"), TestPeer.RandomBytes(300 * 1024));
+            // Two equal pieces of 1 MB, then a short last one.
+            byte[] piece = TestPeer.RandomBytes(1024 * 1024);
+            File.WriteAllBytes(Path.Combine(DownloadFolder, "beta-clip.bin"), piece.Concat(piece).Concat(TestPeer.RandomBytes(300 * 1024)).ToArray());
             WriteConfig();
 
             Engine = new Xare();

@@ -219,12 +219,21 @@ namespace Dalrarel.iXare.Tests
             Task task = TransferService.TheTransferService.FindTask(beta.FileHash);
             TaskRow row = new TaskRow(1, task);
             string moved = Path.Combine(fx.ShareFolder, "beta-clip.bin");
-            Assert.True(EngineFixture.WaitFor(() => task.Status == TaskStatus.Completed && File.Exists(moved), 180), row.Progress);
+            // The start shared beta-clip.bin by copying it into the share folder: the download has
+            // replaced that copy once the temporary file is gone.
+            Assert.True(EngineFixture.WaitFor(() => task.Status == TaskStatus.Completed && !File.Exists(task.TempDownloadFile) && File.Exists(moved), 180), row.Progress);
 
             Assert.Equal("已完成", row.Status);
             Assert.Equal("100.00%", row.Progress);
-            Assert.Equal(File.ReadAllBytes(beta.EntityInfo.FullName), File.ReadAllBytes(moved));
-            Assert.False(File.Exists(task.TempDownloadFile));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(fx.DownloadFolder, "beta-clip.bin")), File.ReadAllBytes(moved));
+
+            // A task whose file does not reach the share folder is not shown as done.
+            string lostID = Receive(Publication("omicron.bin", "OMICRON", new string[] { "O0" }, 10));
+            Assert.True(Shares.StartDownload(lostID));
+            Task lost = TransferService.TheTransferService.FindTask("OMICRON");
+            TransferService.TheTransferService.TaskCompleted(lost);
+            Assert.Equal("已停止", new TaskRow(2, lost).Status);
+            TransferService.TheTransferService.DeleteTask("OMICRON", true);
         }
 
         [Fact]
@@ -245,6 +254,12 @@ namespace Dalrarel.iXare.Tests
             Assert.Equal(2500000, loaded.FileSize);
             Assert.Equal(new string[] { "K0", "K1", "K2" }, loaded.GetPiecesHash());
             Assert.Equal(TaskStatus.Transfering, loaded.Status);
+
+            // A file hash with a folder in it still names a task file in the task folder.
+            Assert.True(Shares.StartDownload(Receive(Publication("nu.iso", "../NU", new string[] { "N0" }, 1000))));
+            string nuFile = service.FindTask("../NU").TaskFilename;
+            service.DeleteTask("../NU", true);
+            Assert.Equal(Path.GetDirectoryName(Path.GetFullPath(before.TaskFilename)), Path.GetDirectoryName(Path.GetFullPath(nuFile)));
         }
 
         [Fact]

@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Reflection;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using Dalrarel.iXare.Core;
 using Dalrarel.iXare.Core.ActivePeers;
 using Dalrarel.iXare.Core.SharePublish;
@@ -12,6 +15,7 @@ using Dalrarel.Tools;
 using Dalrarel.Tools.EPolice;
 using Dalrarel.Tools.MagicUDP;
 using Xunit;
+using MagicUdpPeer = Dalrarel.Tools.MagicUDP.Peer;
 
 namespace Dalrarel.iXare.Tests
 {
@@ -26,6 +30,9 @@ namespace Dalrarel.iXare.Tests
             string secret = Crypter.Encrypt("共享 files", "k1");
             Assert.Equal("共享 files", Crypter.Decrypt(secret, "k1"));
             Assert.NotEqual("共享 files", Crypter.Decrypt(secret, "k2"));
+
+            byte[] data = { 1, 2, 3, 4, 5 };
+            Assert.Equal(data, Crypter.Decrypt(Crypter.Encrypt(data, new byte[] { 9 }), new byte[] { 9 }));
         }
 
         [Fact]
@@ -62,6 +69,7 @@ namespace Dalrarel.iXare.Tests
                 config.SetInt("i", -7);
                 config.SetDouble("f", 2.5);
                 config.SetBytes("y", new byte[] { 0, 0xAB, 0xFF });
+                config.AddSection("empty");
                 config.SetString("other", "s", "in another section");
             }
             using (Configuration config = new Configuration(file, true))
@@ -183,6 +191,52 @@ namespace Dalrarel.iXare.Tests
             }
             Assert.Contains(received, load => load.SequenceEqual(large));
             Assert.Contains(received, load => load.Length == 1 && load[0] == 7);
+        }
+
+        /// <summary>
+        /// Keeps what a MagicUDP peer sends, in order.
+        /// </summary>
+        private class SentChunks : List<Chunk>, IChunkSender
+        {
+            public int SendChunk(Chunk chunk)
+            {
+                Add(chunk);
+                return Count;
+            }
+        }
+
+        [Fact]
+        public void MagicUdpPeerHandsOnALargeMessageOnce()
+        {
+            byte[] large = TestPeer.RandomBytes(20000);
+            IPEndPoint point = new IPEndPoint(IPAddress.Loopback, 6200);
+            SentChunks sent = new SentChunks();
+            using (MagicUdpPeer sender = new MagicUdpPeer("A", point, sent))
+            using (MagicUdpPeer receiver = new MagicUdpPeer("B", point, sent))
+            {
+                sender.SendMessage(new UdpMessage(large, point));
+                List<Chunk> arrived = new List<Chunk>(sent);
+                // The last part comes in twice.
+                arrived.Add(sent[sent.Count - 1]);
+                List<UdpMessage> rebuilt = arrived.ConvertAll(c => receiver.ProcessReceivedChunk(c.Load, c.Load.Length)).FindAll(m => m != null);
+                Assert.Single(rebuilt);
+                Assert.Equal(large, rebuilt[0].GetLoad());
+            }
+        }
+
+        [Fact]
+        public void SerializerGivesEachCallerItsBytesAndReadsOnlyMessages()
+        {
+            Serializer serializer = new Serializer();
+            byte[] first = serializer.ToBytes(new MSwap { PeerID = "P1", PeersInformation = new string('x', 2000) });
+            byte[] copy = (byte[])first.Clone();
+            serializer.ToBytes(new MSwap { PeerID = "P2" });
+            Assert.Equal(copy, first);
+            Assert.Equal("P1", ((MSwap)serializer.FromBytes(first)).PeerID);
+
+            MemoryStream other = new MemoryStream();
+            new BinaryFormatter().Serialize(other, new List<string> { "not a message" });
+            Assert.Throws<SerializationException>(() => serializer.FromBytes(other.ToArray()));
         }
     }
 }

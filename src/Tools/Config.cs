@@ -239,6 +239,11 @@ namespace Dalrarel.Tools {
         }
 
         internal bool Load(XmlTextReader xr) {
+            //空的段没有结束标记，不能再读取后面的内容
+            if (xr.IsEmptyElement) {
+                return true;
+            }
+
             while (xr.Read()) {
                 if (xr.NodeType == XmlNodeType.Element) {
                     if (xr.Name.Equals("key")) {
@@ -391,8 +396,6 @@ namespace Dalrarel.Tools {
                 targetFilename = filename;
             }
 
-            m_ConfigChanged = false;
-
             try {
                 XmlTextWriter xw = new XmlTextWriter(targetFilename, Encoding.Unicode);
                 try {
@@ -419,6 +422,7 @@ namespace Dalrarel.Tools {
                     xw.Close();
                 }
 
+                ConfigChanged = false;
                 return true;
             }catch {
                 return false;

@@ -213,7 +213,11 @@ namespace Dalrarel.Tools {
 
                     using (CryptoStream cs = new CryptoStream(ms, de.CreateDecryptor(), CryptoStreamMode.Read)) {
                         byte[] clear = new byte[size];
-                        cs.Read(clear, 0, size);
+                        int read = 0, count;
+                        while (read < size && (count = cs.Read(clear, read, size - read)) > 0) {
+                            read += count;
+                        }
+                        Array.Resize(ref clear, read);
                         return clear;
                     }
                 }

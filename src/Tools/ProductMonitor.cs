@@ -49,7 +49,7 @@ namespace Dalrarel.Tools
 
         private MonitorInformation monitorInformation;
         private SystemInformation systemInfo;
-        private bool running = false;
+        private volatile bool running = true;
 
         /// <summary>
         /// Setting cancelAll stops the loop before it runs, though the defaults below are still
@@ -74,7 +74,8 @@ namespace Dalrarel.Tools
                     //初始化信息
                     bool cancelAll = false;
                     OnGetMonitorInformation(out monitorInformation, ref cancelAll);
-                    running = !cancelAll;
+                    // Only cleared here, so a Dispose that came first keeps the loop from running.
+                    if (cancelAll) running = false;
 
                     // Floors of 300 seconds between register attempts and 1800 seconds between
                     // activity reports, whatever the subclass asks for.

@@ -56,8 +56,8 @@ namespace Dalrarel.Tools.EPolice {
 
             foreach (String s in sl) {
                 String word = s.Trim();
-                if (word.Length > 0) {
-                    AddKeyword(new Keyword(++addCount, word, AuditAction.Block));
+                if (word.Length > 0 && AddKeyword(new Keyword(addCount + 1, word, AuditAction.Block))) {
+                    addCount++;
                 }
             }
 

@@ -211,7 +211,7 @@ namespace Dalrarel.Tools.Hashs
         {
             get
             {
-                return m_CRC;
+                return m_CRC ^ 0xFFFFFFFF;
             }
         }
     }
@@ -234,7 +234,7 @@ namespace Dalrarel.Tools.Hashs
                 return null;
             }
             StringBuilder sb = new StringBuilder();
-            for (int i = start; i < len && i < data.Length; i++)
+            for (int i = start; i < start + len && i < data.Length; i++)
             {
                 sb.Append(data[i].ToString("X2"));
             }

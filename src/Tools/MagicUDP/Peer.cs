@@ -276,6 +276,10 @@ namespace Dalrarel.Tools.MagicUDP
                     if (mBuilder != null && recvHead.Length >= 0 && recvHead.Length <= dataLength)
                     {
                         ret = mBuilder.MergeChunk(recvHead, chunk);
+                        if (ret != null)
+                        {
+                            this.FreeMessageBuilder(recvHead.MessageID);
+                        }
                     }
 
                     break;

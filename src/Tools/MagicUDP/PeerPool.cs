@@ -43,29 +43,37 @@ namespace Dalrarel.Tools.MagicUDP
             }
            
         }
+        // A peer is used under the lock on peers, so the idle sweep in Check never frees one that
+        // is sending or receiving.
         internal int SendMessage(UdpMessage message)
         {
-             Peer peer = GetPeer(message.ToPoint);
-             if (peer != null)
-             {
-                 return peer.SendMessage(message);
-             }
-             else
-             {
-                 // -1 means the pool is full and no peer could be made for the target endpoint.
-                 return -1;
-             }
+            lock (peers)
+            {
+                Peer peer = GetPeer(message.ToPoint);
+                if (peer != null)
+                {
+                    return peer.SendMessage(message);
+                }
+                else
+                {
+                    // -1 means the pool is full and no peer could be made for the target endpoint.
+                    return -1;
+                }
+            }
         }
         internal UdpMessage ProcessReceivedChunk(IPEndPoint fromIP, byte[] chunk, int length)
         {
-            Peer peer = GetPeer(fromIP);
-            if (peer != null)
+            lock (peers)
             {
-                return peer.ProcessReceivedChunk(chunk, length);
-            }
-            else
-            {
-                return null;
+                Peer peer = GetPeer(fromIP);
+                if (peer != null)
+                {
+                    return peer.ProcessReceivedChunk(chunk, length);
+                }
+                else
+                {
+                    return null;
+                }
             }
         }
 

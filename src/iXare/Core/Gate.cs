@@ -62,7 +62,7 @@ namespace Dalrarel.iXare.Core
             List<Connection> keys = new List<Connection>();
             lock (connections)
             {
-                Connection removed = null;
+                List<Connection> removed = new List<Connection>();
                 foreach (Connection key in connections)
                 {
                     MagicUdpConnection muc = key as MagicUdpConnection;
@@ -71,13 +71,13 @@ namespace Dalrarel.iXare.Core
                         if (muc.IsConnected)
                             keys.Add(key);
                         else
-                            removed = key;
+                            removed.Add(key);
                     }
                     else
-                        removed = key;
+                        removed.Add(key);
                 }
-                if (removed != null)
-                    connections.Remove(removed);
+                foreach (Connection c in removed)
+                    connections.Remove(c);
             }
 
             return keys;
@@ -165,7 +165,7 @@ namespace Dalrarel.iXare.Core
             {
                 lock (connections)
                 {
-                    connections.Remove(connection);
+                    connections.Remove(existed);
                 }
             }
         }

@@ -17,7 +17,7 @@ namespace Dalrarel.iXare.Core
                     return;
                 }
 
-                monitorInfo.RegisterProduct = config.RegisterID > 0;
+                monitorInfo.RegisterProduct = config.RegisterID <= 0;
                 monitorInfo.RegisterDelaySeconds = 1200;
                 monitorInfo.RegisterRetryTimes = 2;
                 monitorInfo.ReportActive = false;

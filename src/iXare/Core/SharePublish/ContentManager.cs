@@ -17,14 +17,13 @@ namespace Dalrarel.iXare.Core.SharePublish {
     }
 
 	/// <summary>
-	/// Marked Flags, but SearchResult is 9, which equals bit 8 plus LatestPublished, so testing
-	/// bits cannot separate the two.
+	/// Power-of-two flags, so a publication that came as several types keeps each of them.
 	/// </summary>
 	[Flags]
 	public enum PublishType : short {
 		LatestPublished = 1,
 		HotShared = 2,
-		SearchResult = 9
+		SearchResult = 8
 	}
 
 	/// <summary>

@@ -330,7 +330,8 @@ namespace Dalrarel.iXare.Core.Tasks
 
         internal static string CreateTaskFileName(string taskFileFolder, string fileHash)
         {
-            string fn = fileHash;
+            //只取文件名部分，任务文件总是保存在任务目录中
+            string fn = Path.GetFileName(fileHash);
             fn = Path.Combine(taskFileFolder, fn) + ".task";
             return fn;
         }
@@ -494,21 +495,24 @@ namespace Dalrarel.iXare.Core.Tasks
 
                                 if (rsnippet == null)//此处几乎不可能为null
                                     break;
-                                foreach (Partner partner in partners)
+                                lock (partners)
                                 {
-                                    try
+                                    foreach (Partner partner in partners)
                                     {
-                                        this.transferService.SendMessageOut(partner.Peer.Connection, rsnippet);
-                                    }
-                                    catch (Exception e)
-                                    {
-                                        RemovePartner(partner.Peer);
-                                        IXareLog.Log(Module.TransferTasks, LogType.Error,
-                                                string.Format("向连接{0}发送数据异常:{1}", 
-                                                            partner.Peer.PeerID, e.Message));
-                                        break;
-                                    }
-                                }//foreach (Partner partner in partners)
+                                        try
+                                        {
+                                            this.transferService.SendMessageOut(partner.Peer.Connection, rsnippet);
+                                        }
+                                        catch (Exception e)
+                                        {
+                                            RemovePartner(partner.Peer);
+                                            IXareLog.Log(Module.TransferTasks, LogType.Error,
+                                                    string.Format("向连接{0}发送数据异常:{1}", 
+                                                                partner.Peer.PeerID, e.Message));
+                                            break;
+                                        }
+                                    }//foreach (Partner partner in partners)
+                                }
                             }//for (int i = 0; i < MAX_MSGS_PER_INTERVAL; i++)
                         }
                     }
@@ -754,7 +758,7 @@ namespace Dalrarel.iXare.Core.Tasks
                 IXareLog.Log(Module.TransferTasks, LogType.Hint,
                             string.Format("已成功下载了文件{0}的数据块{1}", this.FileName, targetPiece.PieceID));
                 
-                PieceDiskIO.SavePiece(targetPiece, this.TempDownloadFile, targetPiece.PieceID * this.PieceSize);
+                PieceDiskIO.SavePiece(targetPiece, this.TempDownloadFile, (long)targetPiece.PieceID * this.PieceSize);
 
                 lock (downPieces)
                 {
@@ -772,8 +776,15 @@ namespace Dalrarel.iXare.Core.Tasks
                     notdownloadedPieceCount = pieceTags.Count;
                     foreach (PieceTag pt in pieceTags.Values)
                     {
-                        if (pt.PieceHash == targetPiece.PieceHash)
+                        if (pt.PieceID == targetPiece.PieceID)
                         {
+                            pt.Status = PieceStatus.Ready;
+                        }
+                        else if (pt.PieceHash == targetPiece.PieceHash && pt.Status == PieceStatus.Empty)
+                        {
+                            //内容相同的块，同样写入它自己的位置
+                            PieceDiskIO.SavePiece(targetPiece, this.TempDownloadFile, (long)pt.PieceID * this.PieceSize);
+                            Interlocked.Add(ref this.realFinished, targetPiece.Length);
                             pt.Status = PieceStatus.Ready;
                         }
                         if (pt.Status == PieceStatus.Empty)
@@ -827,7 +838,7 @@ namespace Dalrarel.iXare.Core.Tasks
                 tempFinished = 0;
                 foreach (Piece p in downPieces.Values)
                 {
-                    tempFinished += p.Length;
+                    tempFinished += p.ReceivedBytes;
                 }
             }
         }

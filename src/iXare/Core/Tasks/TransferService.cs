@@ -190,13 +190,18 @@ namespace Dalrarel.iXare.Core.Tasks
                 string targetPath = GetShareTargetPath(config.ShareFolder, task.FileName);
                 if (targetPath != null)
                 {
-                    if (File.Exists(targetPath))
-                        File.Delete(targetPath);
                     try
                     {
+                        if (File.Exists(targetPath))
+                            File.Delete(targetPath);
                         File.Move(task.TempDownloadFile, targetPath);
                     }
-                    catch { }
+                    catch (Exception e)
+                    {
+                        // 文件未能移入共享目录，任务不算完成
+                        task.Status = TaskStatus.Stoped;
+                        IXareLog.Log(Module.TransferTasks, LogType.Error, e);
+                    }
                 }
                 else
                 {
@@ -378,7 +383,7 @@ namespace Dalrarel.iXare.Core.Tasks
                 {
                     lock (this.tasks)
                     {
-                        tasks.Remove(fileHash);
+                        tasks.Remove(task.FileHash);
                     }
                 }
 

@@ -84,6 +84,7 @@ namespace Dalrarel.iXare.Core.Tasks
             if (string.IsNullOrEmpty(pieceHashs)) return false;
 
             string[] pieceHashArray = pieceHashs.Split(",;".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+            bool found = false;
 
             foreach (string pieceHash in pieceHashArray)
             {
@@ -97,10 +98,11 @@ namespace Dalrarel.iXare.Core.Tasks
                     };
 
                     transferService.SendMessageOut(conn, status);
+                    found = true;
                 }
             }
 
-            return pieceHashArray.Length > 0;
+            return found;
         }
 
         private UploadPieceInfo FindUploadablePieceInfo(string pieceHash)
@@ -130,7 +132,8 @@ namespace Dalrarel.iXare.Core.Tasks
 
             int hotBytes = CleanFreeablePieces(60);
             if (hotBytes + piece.Length < this.bufferSize)
-                this.hotPieces.Add(piece.PieceHash, piece);
+                lock (this.hotPieces)
+                    this.hotPieces[piece.PieceHash] = piece;
         }
 
         int CleanFreeablePieces(int idleSeconds)
@@ -186,7 +189,8 @@ namespace Dalrarel.iXare.Core.Tasks
                     {
                         piece = PieceDiskIO.LoadPiece(pi);
                         if(piece != null)
-                            this.hotPieces.Add(piece.PieceHash, piece);
+                            lock (this.hotPieces)
+                                this.hotPieces[piece.PieceHash] = piece;
                     }
 
                     IXareLog.Log(Module.TransferTasks, LogType.Hint,
