@@ -133,7 +133,7 @@ namespace Dalrarel.Tools
             // vendor IDs become short names and any other ID is passed through Filter.
             get
             {
-                List<string> sb = new List<string>();
+                List<string> fields = new List<string>();
                 string venderAbbr = "Unknow";
                 if (!string.IsNullOrEmpty(CPUVenderID))
                 {
@@ -189,17 +189,17 @@ namespace Dalrarel.Tools
                         venderAbbr = Filter(upperVender);
                     }
                 }
-                sb.Add(string.Format("CPU:{0}{1}{2}", CPUCoreCount, venderAbbr, CPUFrequencyMHz));
-                sb.Add(string.Format("RAM:{0}", RAMMBytes));
-                sb.Add(string.Format("DISK:P{0}T{1}F{2}", Partitions, TotalDiskMB, FreeDiskMB));
-                sb.Add(string.Format("BIOS:{0}", BIOSSN));
-                sb.Add(string.Format("DOMAIN:{0}", Filter(DomainName)));
-                sb.Add(string.Format("MACHINE:{0}", Filter(MachineName)));
-                sb.Add(string.Format("USER:{0}", Filter(UserName)));
-                sb.Add(string.Format("OS:{0}{1}SP{2}", OSPlatform, OSVersion, OSServicePack));
-                sb.Add(string.Format("DOTNET:{0}w{1}", DotNetVersion, DotNetWordWidth));
-                sb.Add(string.Format("SL:{0}", SilverLightVersion));
-                return string.Join(";", sb.ToArray());
+                fields.Add(string.Format("CPU:{0}{1}{2}", CPUCoreCount, venderAbbr, CPUFrequencyMHz));
+                fields.Add(string.Format("RAM:{0}", RAMMBytes));
+                fields.Add(string.Format("DISK:P{0}T{1}F{2}", Partitions, TotalDiskMB, FreeDiskMB));
+                fields.Add(string.Format("BIOS:{0}", BIOSSN));
+                fields.Add(string.Format("DOMAIN:{0}", Filter(DomainName)));
+                fields.Add(string.Format("MACHINE:{0}", Filter(MachineName)));
+                fields.Add(string.Format("USER:{0}", Filter(UserName)));
+                fields.Add(string.Format("OS:{0}{1}SP{2}", OSPlatform, OSVersion, OSServicePack));
+                fields.Add(string.Format("DOTNET:{0}w{1}", DotNetVersion, DotNetWordWidth));
+                fields.Add(string.Format("SL:{0}", SilverLightVersion));
+                return string.Join(";", fields.ToArray());
             }
         }
 

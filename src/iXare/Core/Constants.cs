@@ -14,7 +14,7 @@ namespace Dalrarel.iXare.Core
         internal const int DEFAULT_TCP_PORT = 6201;
 
         internal const int PROTOCOL_VERSION = 10;
-        internal const int COMPATIBLE_PROTOCOL_VERSIOIN = 10;
+        internal const int COMPATIBLE_PROTOCOL_VERSION = 10;
 
         internal const long MAX_SHARE_FILE_SIZE = 20 * 1024 * 1024;
     }

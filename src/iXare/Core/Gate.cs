@@ -22,7 +22,7 @@ namespace Dalrarel.iXare.Core
         private Dictionary<Channel, MessageProcessor> msgProcessors = new Dictionary<Channel, MessageProcessor>();
         private List<Connection> connections = new List<Connection>();
         private Dictionary<string, Peer> peers = new Dictionary<string, Peer>();
-        private Serializer descrializer = new Serializer();
+        private Serializer deserializer = new Serializer();
         private IDirectPort directPort;
         private ActivePeerService apService;
         private SharePublisher sharePublisher;
@@ -30,22 +30,22 @@ namespace Dalrarel.iXare.Core
         
         internal Gate() { }
 
-        internal void AddMessageProcessor(MessageProcessor msgProcesor)
+        internal void AddMessageProcessor(MessageProcessor msgProcessor)
         {
             lock (msgProcessors)
             {
-                if (!msgProcessors.ContainsKey(msgProcesor.ChannelID))
-                    msgProcessors.Add(msgProcesor.ChannelID, msgProcesor);
+                if (!msgProcessors.ContainsKey(msgProcessor.ChannelID))
+                    msgProcessors.Add(msgProcessor.ChannelID, msgProcessor);
                 else
                     return;
             }
 
-            if (msgProcesor is ActivePeerService)
-                this.apService = msgProcesor as ActivePeerService;
-            else if (msgProcesor is SharePublisher)
-                this.sharePublisher = msgProcesor as SharePublisher;
-            else if (msgProcesor is TransferService)
-                this.transferService = msgProcesor as TransferService;
+            if (msgProcessor is ActivePeerService)
+                this.apService = msgProcessor as ActivePeerService;
+            else if (msgProcessor is SharePublisher)
+                this.sharePublisher = msgProcessor as SharePublisher;
+            else if (msgProcessor is TransferService)
+                this.transferService = msgProcessor as TransferService;
  
         }
 
@@ -59,28 +59,28 @@ namespace Dalrarel.iXare.Core
         /// </summary>
         public List<Connection> GetEstablishedConnections()
         {
-            List<Connection> keys = new List<Connection>();
+            List<Connection> established = new List<Connection>();
             lock (connections)
             {
                 List<Connection> removed = new List<Connection>();
-                foreach (Connection key in connections)
+                foreach (Connection connection in connections)
                 {
-                    MagicUdpConnection muc = key as MagicUdpConnection;
+                    MagicUdpConnection muc = connection as MagicUdpConnection;
                     if (muc != null)
                     {
                         if (muc.IsConnected)
-                            keys.Add(key);
+                            established.Add(connection);
                         else
-                            removed.Add(key);
+                            removed.Add(connection);
                     }
                     else
-                        removed.Add(key);
+                        removed.Add(connection);
                 }
                 foreach (Connection c in removed)
                     connections.Remove(c);
             }
 
-            return keys;
+            return established;
         }
 
         private bool DispatchReceivedMessage(Message message)
@@ -173,9 +173,9 @@ namespace Dalrarel.iXare.Core
         public void DataReceived(Connection connection, byte[] data)
         {
             Message m = null;
-            lock (descrializer)
+            lock (deserializer)
             {
-                m = descrializer.FromBytes(data);
+                m = deserializer.FromBytes(data);
                 if (m == null)
                     return;
 
@@ -247,9 +247,9 @@ namespace Dalrarel.iXare.Core
         public void DirectReceive(Connection connection, byte[] data)
         {
             Message m = null;
-            lock (descrializer)
+            lock (deserializer)
             {
-                m = descrializer.FromBytes(data);
+                m = deserializer.FromBytes(data);
             }
 
             if (m == null)

@@ -39,7 +39,7 @@ namespace Dalrarel.iXare.Core
                 downloadFolder = config.DownloadFolder;
                 udpPort = config.UDPPort;
                 tcpPort = config.TCPPort;
-                receiveMB = config.ReciveBufferMBytes;
+                receiveMB = config.ReceiveBufferMBytes;
                 sendMB = config.SendBufferMBytes;
 
                 // 本次启动计数

@@ -15,8 +15,8 @@ namespace Dalrarel.iXare.Core
 
         internal iXareConfig()
         {
-            string fileno = GT.SpecialFolderFile(Environment.SpecialFolder.ApplicationData, Constants.APPLICATION_FOLDER, "config.xcf");
-            FileInfo fi = new FileInfo(fileno);
+            string configFile = GT.SpecialFolderFile(Environment.SpecialFolder.ApplicationData, Constants.APPLICATION_FOLDER, "config.xcf");
+            FileInfo fi = new FileInfo(configFile);
             string folder = fi.Directory.FullName;
             if (!Directory.Exists(folder))
             {
@@ -25,20 +25,20 @@ namespace Dalrarel.iXare.Core
 
             try
             {
-                config = new Configuration(fileno, fi.Exists);
+                config = new Configuration(configFile, fi.Exists);
             }
             catch
             {
-                if (File.Exists(fileno))
+                if (File.Exists(configFile))
                 {
-                    File.SetAttributes(fileno, FileAttributes.Archive);
-                    File.Delete(fileno);
+                    File.SetAttributes(configFile, FileAttributes.Archive);
+                    File.Delete(configFile);
                 }
-                config = new Configuration(fileno, false);
+                config = new Configuration(configFile, false);
             }
         }
 
-        internal string MathineID
+        internal string MachineID
         {
             get
             {
@@ -218,7 +218,7 @@ namespace Dalrarel.iXare.Core
         /// <summary>
         /// 接受缓存区(KBytes)
         /// </summary>
-        internal int ReciveBufferMBytes
+        internal int ReceiveBufferMBytes
         {
             get
             {

@@ -30,7 +30,7 @@ namespace Dalrarel.iXare.Tools
                 nRead = fs.Read(pieceData, 0, pieceLen);
                 if (nRead == 0) break;
 
-                pieceHashs.Add(ComputerPieceHash(sha256Piece, pieceData, 0, nRead));
+                pieceHashs.Add(ComputePieceHash(sha256Piece, pieceData, 0, nRead));
                 sha256.TransformBlock(pieceData, 0, nRead, null, 0);
             }
 
@@ -45,7 +45,7 @@ namespace Dalrarel.iXare.Tools
         /// <param name="piece">数据块</param>
         internal static string ComputePieceHash(byte[] piece)
         {
-            return ComputerPieceHash(new SHA256Managed(), piece, 0, piece.Length);
+            return ComputePieceHash(new SHA256Managed(), piece, 0, piece.Length);
         }
 
         /// <summary>
@@ -54,14 +54,14 @@ namespace Dalrarel.iXare.Tools
         /// <param name="piece">数据块</param>
         internal static string ComputePieceHash(byte[] piece, int start, int len)
         {
-            return ComputerPieceHash(new SHA256Managed(), piece, start, len);
+            return ComputePieceHash(new SHA256Managed(), piece, start, len);
         }
 
         /// <summary>
         /// 计算数据块摘要
         /// </summary>
         /// <param name="piece">数据块</param>
-        private static string ComputerPieceHash(SHA256Managed sha256, byte[] piece, int start, int len)
+        private static string ComputePieceHash(SHA256Managed sha256, byte[] piece, int start, int len)
         {
             if (piece == null || piece.Length == 0) return null;
 

@@ -36,12 +36,12 @@ namespace Dalrarel.iXare.UI
 
             ActivePeerRow row;
             List<ActivePeerRow> activePeers = new List<ActivePeerRow>();
-            List<PeerInfo> eds2kPeers = ActivePeerService.TheActivePeerService.GetMostActivePeers(60 * 60);
+            List<PeerInfo> peers = ActivePeerService.TheActivePeerService.GetMostActivePeers(60 * 60);
             // Rows are numbered from 1 in the order the service returns them.
             int index = 1;
-            foreach (PeerInfo eds2kPeer in eds2kPeers)
+            foreach (PeerInfo peer in peers)
             {
-                row = new ActivePeerRow(index ++ , eds2kPeer);
+                row = new ActivePeerRow(index ++ , peer);
                 activePeers.Add(row);
             }
             peerView.DataSource = activePeers;

@@ -42,7 +42,7 @@ namespace Dalrarel.iXare.Core.ActivePeers
                     config.PeerName, config.CustomName,
                     config.UDPPort, config.TCPPort);
 
-                myPeerInfo.MachineID = config.MathineID;
+                myPeerInfo.MachineID = config.MachineID;
                 myPeerInfo.Version = GT.AssemblyVersion.ToString();
                 myPeerInfo.ProductID = "IXARE";
                 myPeerInfo.InstanceID = config.InstanceID;
@@ -132,9 +132,9 @@ namespace Dalrarel.iXare.Core.ActivePeers
 
                     if (swapMessage.Hops > 0)
                     {
-                        MSwap replayMessage = this.CreateSwapMessage(10, GT.TickCountInSecond);
-                        replayMessage.Hops = 0;
-                        base.SendMessageOut(message.Connection, replayMessage);
+                        MSwap replyMessage = this.CreateSwapMessage(10, GT.TickCountInSecond);
+                        replyMessage.Hops = 0;
+                        base.SendMessageOut(message.Connection, replyMessage);
                     }
                     break;
             }
@@ -461,7 +461,7 @@ namespace Dalrarel.iXare.Core.ActivePeers
                 localIPs.RemoveAt(0);
 
                 DirectSend(broadcastIP, Constants.DEFAULT_UDP_PORT,
-                    PeersHelper.CreateSwqpMessage());
+                    PeersHelper.CreateSwapMessage());
             }
         }
 
@@ -499,7 +499,7 @@ namespace Dalrarel.iXare.Core.ActivePeers
     /// </summary>
     internal class PeersHelper
     {
-        internal static MSwap CreateSwqpMessage()
+        internal static MSwap CreateSwapMessage()
         {
             return CreateSwapMessage(new List<PeerInfo>());
         }
@@ -522,7 +522,7 @@ namespace Dalrarel.iXare.Core.ActivePeers
             //创建协议
             MPeer myPeerInfo = ActivePeerService.TheActivePeerService.MyPeerInfo;
 
-            MSwap swapiMessage = new MSwap
+            MSwap swapMessage = new MSwap
             {
                 Hops = DEFAULT_HOPS,
                 PeerID = myPeerInfo.InstanceID,
@@ -534,7 +534,7 @@ namespace Dalrarel.iXare.Core.ActivePeers
             };
 
 
-            return swapiMessage;
+            return swapMessage;
         }
 
         /// <summary>

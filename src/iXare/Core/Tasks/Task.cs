@@ -407,7 +407,7 @@ namespace Dalrarel.iXare.Core.Tasks
             if (string.IsNullOrEmpty(pm.Connection.Peer.PeerID))
             {
                 pm.Connection.Peer.PeerID = pm.PeerID;
-                OnParterConnect(pm.Connection);
+                OnPartnerConnect(pm.Connection);
             }
 
             CheckPieceStatus(pm.Connection);
@@ -555,10 +555,10 @@ namespace Dalrarel.iXare.Core.Tasks
             MPartner pmsg = null;
 
             #region 从在线伙伴处获取新的伙伴
-            if (nextOnlineFindPartersTime < timeInSecond)
+            if (nextOnlineFindPartnersTime < timeInSecond)
             {
                 #region 当伙伴数量较少时每10分钟找一次，当伙伴数量越多时，查找间隔提高
-                nextOnlineFindPartersTime = timeInSecond +
+                nextOnlineFindPartnersTime = timeInSecond +
                         GT.StepCase<int>(count, 600, new int[] { 2, 30, 5, 60, 10, 180, CHECK_DOWNLOAD_INTERVAL, 300 });
                 #endregion
 
@@ -667,7 +667,7 @@ namespace Dalrarel.iXare.Core.Tasks
         /// 当有新的伙伴连接上时添加入伙伴列表，并查询新伙伴拥有此文件的
         /// </summary>
         /// <param name="conn"></param>
-        internal void OnParterConnect(Connection conn)
+        internal void OnPartnerConnect(Connection conn)
         {
             AddPartner(conn.Peer);
             CheckPieceStatus(conn);
@@ -963,7 +963,7 @@ namespace Dalrarel.iXare.Core.Tasks
         private TransferService transferService;
         private const int MAX_MSGS_PER_INTERVAL = 50;
         
-        private int nextOnlineFindPartersTime = 0;
+        private int nextOnlineFindPartnersTime = 0;
         private int nextOfflineFindPartnerTime = 0;
         internal readonly string TaskFilename;
         internal readonly int TaskID;

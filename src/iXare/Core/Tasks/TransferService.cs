@@ -90,7 +90,7 @@ namespace Dalrarel.iXare.Core.Tasks
                         task.ProcessPartnerMessage(mp);
                     else if (ShareManager.TheShareManager.FindShareByHash(mp.FileHash) != null)
                     {// 本端共享有要找的块，告知备用请求方
-                        this.SendMessageOut(mp.Connection, new MPartner(mp.FileHash, PeersHelper.CreateSwqpMessage()) { Hops = 0 });
+                        this.SendMessageOut(mp.Connection, new MPartner(mp.FileHash, PeersHelper.CreateSwapMessage()) { Hops = 0 });
                     }
                     break;
                 case MessageID.SYS_Clock:
@@ -163,7 +163,7 @@ namespace Dalrarel.iXare.Core.Tasks
         {
             Task task = FindTask((string)connection.Tag);
             if (task != null)
-                task.OnParterConnect(connection);
+                task.OnPartnerConnect(connection);
         }
 
         /// <summary>
