@@ -16,9 +16,6 @@ namespace Dalrarel.iXare.Core
     /// </summary>
     class Gate: IDisposable, IXareGate
     {
-        private const int cProtocolVersion = 10;
-        private const int cCompatiblePV = 10;
-
         private Dictionary<Channel, MessageProcessor> msgProcessors = new Dictionary<Channel, MessageProcessor>();
         private List<Connection> connections = new List<Connection>();
         private Dictionary<string, Peer> peers = new Dictionary<string, Peer>();
@@ -146,8 +143,8 @@ namespace Dalrarel.iXare.Core
                         UDPPort = myPeer.ServicePort,
                         TCPPort = myPeer.ExtServicePort,
                         ApplicationVersion = GT.AssemblyVersion.ToString(),
-                        ProtocolVersion = cProtocolVersion,
-                        CompatiblePV = cCompatiblePV
+                        ProtocolVersion = Constants.PROTOCOL_VERSION,
+                        CompatiblePV = Constants.COMPATIBLE_PROTOCOL_VERSION
                     }
                 );
 
@@ -227,8 +224,8 @@ namespace Dalrarel.iXare.Core
 
         private bool CheckProtocolVersion(int version, int compatibles)
         {
-            if (version == cProtocolVersion) return true;
-            int[] match = new int[] { version, cProtocolVersion, cProtocolVersion, compatibles };
+            if (version == Constants.PROTOCOL_VERSION) return true;
+            int[] match = new int[] { version, Constants.PROTOCOL_VERSION, Constants.PROTOCOL_VERSION, compatibles };
             for (int i = 0; i < 2; i++)
             {
                 int target = match[i * 2];

@@ -5,6 +5,7 @@ using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 
+using Dalrarel.iXare.Core;
 using Dalrarel.iXare.Core.SharePublish;
 
 namespace Dalrarel.iXare.UI
@@ -61,8 +62,7 @@ namespace Dalrarel.iXare.UI
         }
         void BtnAddFileClick(object sender, EventArgs e)
         {
-            // 20 * 1024 * 1024 = 20,971,520 bytes. A file of exactly this size is accepted.
-            long maxSize = 20 * 1024 * 1024;
+            // A file of exactly the largest share size is accepted.
             if (ofdFile.ShowDialog() == DialogResult.OK)
             {
                 FileInfo fileInfo;
@@ -73,12 +73,11 @@ namespace Dalrarel.iXare.UI
                     // Selected paths that no longer exist are skipped without a message.
                     if (fileInfo.Exists)
                     {
-                        if (fileInfo.Length > maxSize)
+                        if (fileInfo.Length > Constants.MAX_SHARE_FILE_SIZE)
                         {
-                            // The limit is shown in MB: 20,971,520 / 1024 / 1024 = 20. The
-                            // oversized file is skipped, and the rest of the selection is still
-                            // processed.
-                            MessageBox.Show(string.Format("对不起，目前暂不支持发布大小超过{0}M的共享文件:{1}", maxSize / 1024 / 1024, fileInfo.Name));
+                            // The limit is shown in MB. The oversized file is skipped, and the
+                            // rest of the selection is still processed.
+                            MessageBox.Show(string.Format("对不起，目前暂不支持发布大小超过{0}M的共享文件:{1}", Constants.MAX_SHARE_FILE_SIZE / 1024 / 1024, fileInfo.Name));
                             continue;
                         }
 

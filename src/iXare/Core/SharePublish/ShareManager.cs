@@ -88,12 +88,12 @@ namespace Dalrarel.iXare.Core.SharePublish
                 return false;
 
             string ext = Path.GetExtension(sourceShareFile);
-            if (ext !=null && ext.ToUpper() == ".IXTEMP")
+            if (ext !=null && ext.ToUpper() == Constants.TEMP_FILE_EXTENSION)
                 return false;
 
             FileInfo fi = new FileInfo(sourceShareFile);
 
-            if (!fi.Exists || fi.Length > 20L * 1024 * 1024)
+            if (!fi.Exists || fi.Length > Constants.MAX_SHARE_FILE_SIZE)
                 return false;
 
             //如果不在共享目录下，先复制到共享目录

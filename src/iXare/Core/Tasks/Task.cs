@@ -81,7 +81,7 @@ namespace Dalrarel.iXare.Core.Tasks
             int tryConnectsCount = 0;
             foreach (PeerInfo p in publishInfo.Peers)
             {
-                if (tryConnectsCount > CHECK_DOWNLOAD_INTERVAL)
+                if (tryConnectsCount > 20)
                     break;
 
                 ConnectForTransfer(p.PeerID, p.LocalIP, p.IP, p.UDPPort);
@@ -332,7 +332,7 @@ namespace Dalrarel.iXare.Core.Tasks
         {
             //只取文件名部分，任务文件总是保存在任务目录中
             string fn = Path.GetFileName(fileHash);
-            fn = Path.Combine(taskFileFolder, fn) + ".task";
+            fn = Path.Combine(taskFileFolder, fn) + Constants.TASK_INFO_FILE_EXT;
             return fn;
         }
         #endregion
@@ -432,7 +432,7 @@ namespace Dalrarel.iXare.Core.Tasks
 
         private void GenerateTempFile()
         {
-            string tempFile = Path.Combine(DownloadFolder, this.FileName + ".IXTEMP");
+            string tempFile = Path.Combine(DownloadFolder, this.FileName + Constants.TEMP_FILE_EXTENSION);
             string baseFolder = Path.GetFullPath(string.IsNullOrEmpty(DownloadFolder) ? "." : DownloadFolder);
             if (!baseFolder.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
@@ -559,7 +559,7 @@ namespace Dalrarel.iXare.Core.Tasks
             {
                 #region 当伙伴数量较少时每10分钟找一次，当伙伴数量越多时，查找间隔提高
                 nextOnlineFindPartnersTime = timeInSecond +
-                        GT.StepCase<int>(count, 600, new int[] { 2, 30, 5, 60, 10, 180, CHECK_DOWNLOAD_INTERVAL, 300 });
+                        GT.StepCase<int>(count, 600, new int[] { 2, 30, 5, 60, 10, 180, 20, 300 });
                 #endregion
 
                 pmsg = CreatePartnerMessage(5);//把自己知道的伙伴发出去
@@ -577,7 +577,7 @@ namespace Dalrarel.iXare.Core.Tasks
             {
                 #region 当伙伴数量较少时每15分钟找一次，当伙伴数量越多时，查找间隔提高
                 nextOfflineFindPartnerTime = timeInSecond +
-                        GT.StepCase<int>(count, 900, new int[] { 2, 30, 5, 90, 10, 300, CHECK_DOWNLOAD_INTERVAL, 600 });
+                        GT.StepCase<int>(count, 900, new int[] { 2, 30, 5, 90, 10, 300, 20, 600 });
                 #endregion
 
                 if (pmsg == null)

@@ -270,7 +270,7 @@ namespace Dalrarel.iXare.Core.Tasks
         internal void LoadTasks()
         {
             // 加载任务列表
-            FileInfo[] fileInfos = new DirectoryInfo(taskFileFolder).GetFiles("*.task");
+            FileInfo[] fileInfos = new DirectoryInfo(taskFileFolder).GetFiles("*" + Constants.TASK_INFO_FILE_EXT);
             lock (this.tasks)
             {
                 this.tasks.Clear();
