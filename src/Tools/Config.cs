@@ -573,7 +573,7 @@ namespace Dalrarel.Tools {
         }
 
         internal void SetInt(String section, String key, int v) {
-            SetLong(section, key, (long)v);
+            SetLong(section, key, v);
         }
 
         internal int GetInt(String key) {
@@ -611,7 +611,7 @@ namespace Dalrarel.Tools {
         }
 
         internal void SetFloat(String section, String key, float v) {
-            SetDouble(section, key, (double)v);
+            SetDouble(section, key, v);
         }
 
         internal float GetFloat(String key) {

@@ -65,7 +65,7 @@ namespace Dalrarel.Tools {
             //处理初始向量
             byte[] iv = enc.IV;
             for (int i = 0; i < iv.Length; i++) {
-                iv[i] = (byte)0;
+                iv[i] = 0;
             }
             enc.IV = iv;
 
@@ -90,7 +90,7 @@ namespace Dalrarel.Tools {
                     if (i < key.Length) {
                         result[i] = key[i];
                     }else {
-                        result[i] = (byte)0;
+                        result[i] = 0;
                     }
                 }
             }

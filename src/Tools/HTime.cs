@@ -34,7 +34,7 @@ namespace Dalrarel.Tools
 
         internal static DateTime XMTimeToDateTime(int time)
         {
-            return XMTimeBase.Add(new TimeSpan(((long)time) * TimeSpan.TicksPerSecond));
+            return XMTimeBase.Add(new TimeSpan(time * TimeSpan.TicksPerSecond));
         }
 
         internal static int DDTime()
@@ -61,7 +61,7 @@ namespace Dalrarel.Tools
 
         internal static DateTime DDTimeToDateTime(int time)
         {
-            return DDTimeBase.Add(new TimeSpan(((long)time) * TimeSpan.TicksPerSecond));
+            return DDTimeBase.Add(new TimeSpan(time * TimeSpan.TicksPerSecond));
         }
     }
 }

@@ -190,15 +190,11 @@ namespace Dalrarel.Tools.MagicUDP
         /// <returns>剩余的消息数量。</returns>
         public int SendChunk(Chunk chunk)
         {
-            int leaveCount;
-
             lock (sendOutChuncks)
             {
                 sendOutChuncks.Enqueue(chunk);
-                leaveCount = sendOutChuncks.Count;
+                return sendOutChuncks.Count;
             }
-
-            return leaveCount;
         }
 
         internal int Port

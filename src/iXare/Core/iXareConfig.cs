@@ -117,8 +117,7 @@ namespace Dalrarel.iXare.Core
 
         private string GetFolder(string key)
         {
-            string folder = config.GetString(key);
-            return folder;
+            return config.GetString(key);
         }
 
         internal string ShareFolder

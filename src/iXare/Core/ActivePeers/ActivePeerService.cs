@@ -472,12 +472,10 @@ namespace Dalrarel.iXare.Core.ActivePeers
         {
             get
             {
-                int userCount;
                 lock (this.activePeers)
                 {
-                    userCount = this.activePeers.Count;
+                    return this.activePeers.Count;
                 }
-                return userCount;
             }
         }
 
@@ -511,7 +509,7 @@ namespace Dalrarel.iXare.Core.ActivePeers
             List<PeerInfo> pis = new List<PeerInfo>();
             foreach (Peer peerInfo in peerInfos)
             {
-                pis.Add((PeerInfo)peerInfo);
+                pis.Add(peerInfo);
             }
 
             return CreateSwapMessage(pis);

@@ -32,7 +32,6 @@ namespace Dalrarel.iXare.Core.Connections
             magicUdp.ReceiveMessage += new ReceiveMessageEvent((mUdp, message) =>
             {
                 //注意message.GetLoad必须检测,以便消除重复消息
-                byte[] data = message.GetLoad();
                 try
                 {
                     MagicUdpConnection connection = new MagicUdpConnection(this, 

@@ -29,12 +29,12 @@ namespace Dalrarel.iXare.Core.SharePublish
 
         internal void AddType(PublishType type)
         {
-            this.Publish.Type = (PublishType)((short)Publish.Type | (short)type);
+            this.Publish.Type = Publish.Type | type;
         }
 
         internal bool IncludeType(PublishType type)
         {
-            return ((short)Publish.Type & (short)type) == (short)type;
+            return (Publish.Type & type) == type;
         }
 
         internal string PublishID 

@@ -207,11 +207,11 @@ namespace Dalrarel.iXare.Core.SharePublish
             {
                 foreach (ShareEntity f in myShared)
                 {
-                    if (((short)sMsg.Point & (short)SearchPoint.Name) == (short)SearchPoint.Name && searchFor.IsMatch(f.EntityInfo.Name))
+                    if ((sMsg.Point & SearchPoint.Name) == SearchPoint.Name && searchFor.IsMatch(f.EntityInfo.Name))
                         founds.Add(f);
-                    else if (((short)sMsg.Point & (short)SearchPoint.Description) == (short)SearchPoint.Description && searchFor.IsMatch(f.Keywords))
+                    else if ((sMsg.Point & SearchPoint.Description) == SearchPoint.Description && searchFor.IsMatch(f.Keywords))
                         founds.Add(f);
-                    else if (((short)sMsg.Point & (short)SearchPoint.Comments) == (short)SearchPoint.Comments && searchFor.IsMatch(f.Comments))
+                    else if ((sMsg.Point & SearchPoint.Comments) == SearchPoint.Comments && searchFor.IsMatch(f.Comments))
                         founds.Add(f);
                 }
             }

@@ -266,7 +266,7 @@ namespace Dalrarel.iXare.Core.Tasks
                 return -1;
 
             XmlDocument doc;
-            XmlNode xmlRoot, xmlItem;
+            XmlNode xmlRoot;
             XmlNodeList xmlPieces;
             PieceTag ptag;
 
@@ -458,21 +458,18 @@ namespace Dalrarel.iXare.Core.Tasks
 
         internal void CheckDownload(int tickSecond)
         {
-            const int interval = CHECK_DOWNLOAD_INTERVAL;
-
             #region 检查下载中的各块
-            if(tickSecond % interval == checkPoint && this.Status == TaskStatus.Transfering)
+            if(tickSecond % CHECK_DOWNLOAD_INTERVAL == checkPoint && this.Status == TaskStatus.Transfering)
             {
                 FindMorePartners(tickSecond);
 
                 int lostTime;
-                const int cancelTime = CANCEL_PIECE_TIME;
                 lock (downPieces)
                 {
                     foreach (Piece p in downPieces.Values)
                     {
                         lostTime = tickSecond - p.DownloadStartTime;
-                        if (lostTime > cancelTime)
+                        if (lostTime > CANCEL_PIECE_TIME)
                         {
                             #region 下载此块超时，可能是伙伴机发了不属于我的Data，也可能是一直等下载，干脆取消了
                             PieceTag ptag = FindPieceTag(p.PieceID);
@@ -487,7 +484,7 @@ namespace Dalrarel.iXare.Core.Tasks
                             #endregion
                         }
 
-                        if (tickSecond - p.LastAccessTime > interval)
+                        if (tickSecond - p.LastAccessTime > CHECK_DOWNLOAD_INTERVAL)
                         {
                             for (int i = 0; i < MAX_MSGS_PER_INTERVAL; i++)
                             {
@@ -850,12 +847,10 @@ namespace Dalrarel.iXare.Core.Tasks
         /// <returns>null when piece not found</returns>
         private Piece FindPieceByID(int pieceID)
         {
-            Piece p;
             lock (downPieces)
             {
-                p = downPieces.ContainsKey(pieceID) ? downPieces[pieceID] : null;
+                return downPieces.ContainsKey(pieceID) ? downPieces[pieceID] : null;
             }
-            return p;
         }
 
         /// <summary>
@@ -865,12 +860,10 @@ namespace Dalrarel.iXare.Core.Tasks
         /// <returns></returns>
         private PieceTag FindPieceTag(int pieceid)
         {
-            PieceTag p;
             lock (pieceTags)
             {
-                p = pieceTags.ContainsKey(pieceid) ? pieceTags[pieceid] : null;
+                return pieceTags.ContainsKey(pieceid) ? pieceTags[pieceid] : null;
             }
-            return p;
         }
 
         /// <summary>

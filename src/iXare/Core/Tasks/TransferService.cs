@@ -365,12 +365,10 @@ namespace Dalrarel.iXare.Core.Tasks
 
         internal List<Task> CopyTasks()
         {
-            List<Task> copy;
             lock (this.tasks)
             {
-                copy = new List<Task>(this.tasks.Values);
+                return new List<Task>(this.tasks.Values);
             }
-            return copy;
         }
 
         internal bool DeleteTask(string fileHash, bool removeFromList)
