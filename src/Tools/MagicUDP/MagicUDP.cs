@@ -19,7 +19,7 @@ namespace Dalrarel.Tools.MagicUDP
 
         PeerPool peerPool;
 
-        Queue<Chunk> sendOutChuncks = new Queue<Chunk>();
+        Queue<Chunk> sendOutChunks = new Queue<Chunk>();
 
         private int seconds;
         private string peerid;
@@ -136,9 +136,9 @@ namespace Dalrarel.Tools.MagicUDP
 
             while (running)
             {
-                lock (sendOutChuncks)
+                lock (sendOutChunks)
                 {
-                    chunk = sendOutChuncks.Count > 0 ? sendOutChuncks.Dequeue() : null;
+                    chunk = sendOutChunks.Count > 0 ? sendOutChunks.Dequeue() : null;
                 }
 
                 if (chunk != null)
@@ -190,10 +190,10 @@ namespace Dalrarel.Tools.MagicUDP
         /// <returns>剩余的消息数量。</returns>
         public int SendChunk(Chunk chunk)
         {
-            lock (sendOutChuncks)
+            lock (sendOutChunks)
             {
-                sendOutChuncks.Enqueue(chunk);
-                return sendOutChuncks.Count;
+                sendOutChunks.Enqueue(chunk);
+                return sendOutChunks.Count;
             }
         }
 

@@ -62,7 +62,7 @@ namespace Dalrarel.Tools.MagicUDP {
 		public byte MtuKB;
 		public ushort Chunk;
 		public Int32 Length;
-		public UInt32 ChcekSum;
+		public UInt32 CheckSum;
 		public Int32 Reserved;
 		public Int32 Master;
 		public Int32 Extend;

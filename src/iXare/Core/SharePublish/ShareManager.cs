@@ -360,12 +360,12 @@ namespace Dalrarel.iXare.Core.SharePublish
 
         private List<PublishInformation> CopyIncomming()
         {
-            List<PublishInformation> pues = new List<PublishInformation>();
+            List<PublishInformation> copy = new List<PublishInformation>();
             lock (incommingShared)
             {
-                pues.AddRange(this.incommingShared.Values);
+                copy.AddRange(this.incommingShared.Values);
             }
-            return pues;
+            return copy;
         }
 
         internal PublishInformation FindPublishInformation(string publishID)

@@ -68,10 +68,10 @@ namespace Dalrarel.iXare.Core.Tasks
             {
                 for (int i = 0; i < total; i++)
                 {
-                    int statu = snippetStatus[i];
+                    int status = snippetStatus[i];
                     // Re-requests a snippet once more than 20 seconds have passed since its last
                     // request.
-                    if (statu != SNIPPET_STATUS_READY && now - statu > 20)
+                    if (status != SNIPPET_STATUS_READY && now - status > 20)
                     {
                         snippetStatus[i] = now;
                         return new MRequestSnippet()
